@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Dalnonix.Cms.Contracts.V1;
-using Dalnonix.Cms.Service.V1.Internal.Contracts;
 using Dalnonix.Cms.Service.V1.ModelBinding;
 using Dalnonix.Cms.Service.V1.Models;
 namespace Dalnonix.Cms.Service.V1.Internal.Cmp;

@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
-using Dalnonix.Cms.Service.V1.Internal.Contracts;
 using Dalnonix.Cms.Service.V1.Problems;
 
 namespace Dalnonix.Cms.Service.V1.Internal.Cmp;

@@ -1,9 +1,9 @@
 /*
  * Lists the blueprints, meaning content templates, that can be created from a source content type,
  * for a caller that reads them as CmpBlueprint records. It starts from the type bindings whose
- * From matches the source type, keeps only target types the container node allows, and can add
- * blueprints with an empty content type when the search phrase is "default". It then matches the
- * blueprint list against those types and adds each type's base type. A thumbnail link carrying the
+ * From matches one of the source types, and keeps only target types the container node allows.
+ * It then matches the blueprint list against those types, adds each type's base type and source
+ * type, and returns the requested page. A thumbnail link carrying the
  * current principal's preview token is added only for blueprints the repository reports as having
  * a thumbnail.
  */
@@ -53,47 +53,48 @@ internal sealed class DefaultCmpBlueprintFacade : ICmpBlueprintFacade
     /// Builds a map from target content type to source type, narrows it, then keeps only blueprints
     /// whose ContentType is a key in that map, so every later lookup by ContentType finds an entry.
     /// </summary>
-    public async Task<IPagedEnumerable<CmpBlueprint>> ListAsync(
+    public async Task ListAsync(
         CmpBlueprintQueryContext context,
         CancellationToken cancellationToken = default)
     {
-        var sourceType = context.SourceType;
+        if (context.ForSourceTypes.Count == 0)
+        {
+            context.MissingSourceType();
+            return;
+        }
+
+        var container = context.Container;
+        if (!string.IsNullOrEmpty(container) && !ContentKey.TryParseToGuid(container, out _))
+        {
+            context.MalformedContainer();
+            return;
+        }
+
         var bindings = await contentTypeBindingFacade.ListAllAsync(x =>
-                string.Equals(x.From, sourceType, StringComparison.OrdinalIgnoreCase), cancellationToken);
+                context.ForSourceTypes.Contains(x.From, StringComparer.OrdinalIgnoreCase), cancellationToken);
         var targetContentTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var binding in bindings)
         {
-            // Every value is the same source type; bindings with the same To, compared ignoring
-            // case, collapse into one key.
-            targetContentTypes[binding.To] = sourceType;
+            // Each value is the source type the binding came from; bindings with the same To,
+            // compared ignoring case, collapse into one key, the last one's source type winning.
+            targetContentTypes[binding.To] = binding.From;
         }
 
         // A null container leaves creatable null, which turns off the container filter, while a
         // container that resolves to nothing gives an empty set and an empty result.
-        var container = context.Options.OriginalContainer ?? context.Options.Container;
         var creatable = string.IsNullOrEmpty(container)
             ? null
             : await ListCreatableContentTypesAsync(container, cancellationToken);
 
-        // This check runs before the "default" entry is added, so that entry alone never keeps the
-        // result from being empty.
         if (targetContentTypes.Count == 0 || creatable?.Count == 0)
         {
-            return new PagedEnumerable<CmpBlueprint>(Enumerable.Empty<CmpBlueprint>(), 0);
-        }
-
-        var needsDefault = string.Equals(context.Options.SearchPhrase, "default", StringComparison.InvariantCultureIgnoreCase);
-        if (needsDefault)
-        {
-            // The empty key matches blueprints with an empty content type; the filter below skips
-            // it, so these survive even when a container is given.
-            targetContentTypes[string.Empty] = sourceType;
+            context.Empty();
+            return;
         }
 
         if (creatable is not null)
         {
             var notCreatable = targetContentTypes.Keys
-                .Where(x => !string.IsNullOrEmpty(x))
                 .Where(x => !creatable.Contains(x))
                 .ToList();
             foreach (var contentType in notCreatable)
@@ -102,25 +103,13 @@ internal sealed class DefaultCmpBlueprintFacade : ICmpBlueprintFacade
             }
         }
 
-        var blueprints = await blueprintFacade.ListAsync(
-            new ListBlueprintOptions
-            {
-                Parent = context.Options.Parent,
-                SearchPhrase = context.Options.SearchPhrase
-            },
-            cancellationToken);
+        var blueprints = await blueprintFacade.ListAsync(new ListBlueprintOptions(), cancellationToken);
 
-        // Holds null for the empty key and for types the content type facade cannot find, so
-        // BaseType can be null on returned items.
+        // Holds null for types the content type facade cannot find, so BaseType can be null on
+        // returned items.
         var baseTypes = new Dictionary<string, ContentBaseType?>(StringComparer.OrdinalIgnoreCase);
         foreach (var key in targetContentTypes.Keys)
         {
-            if (string.IsNullOrEmpty(key))
-            {
-                baseTypes[key] = null;
-                continue;
-            }
-
             var contentType = await contentTypeFacade.GetAsync(key, cancellationToken);
             baseTypes[key] = contentType?.BaseType;
         }
@@ -149,8 +138,8 @@ internal sealed class DefaultCmpBlueprintFacade : ICmpBlueprintFacade
             })
             .ToList();
 
-        // Paging is not applied here, so the total equals the number of items returned.
-        return new PagedEnumerable<CmpBlueprint>(items, items.Count);
+        // The total counts every matching blueprint; the result holds the requested page of them.
+        context.Result = PagedEnumerable.Page(items, context.Options);
     }
 
     /// <summary>

@@ -464,11 +464,11 @@ internal sealed class DefaultCmpContentFacade : ICmpContentFacade
             string.Equals(x.To, contentType, StringComparison.OrdinalIgnoreCase));
 
         var binding = resolved?.Binding;
-        // No match and a match with an empty binding are treated alike, as an unsupported content
-        // type.
+        // No match and a match with an empty binding are treated alike: no binding maps the
+        // source type to the content type.
         if (binding is not { Count: > 0 })
         {
-            context.UnsupportedContentType(contentType);
+            context.BindingNotFound(input.SourceType, contentType);
             return null;
         }
 
@@ -476,11 +476,12 @@ internal sealed class DefaultCmpContentFacade : ICmpContentFacade
         // own lookup compares them.
         if (!binding.ContainsKey(input.Locale))
         {
-            context.NotAvailableForLocale("locale", contentType, input.Locale);
+            context.NotApplicable("locale", $"The binding from '{input.SourceType}' to '{contentType}' does not cover the locale '{input.Locale}'.");
             return null;
         }
 
-        return binding;
+        // The created content is linked to its source, in the locale it is taken from.
+        return binding with { Source = input.SourceKey, SourceLocale = input.SourceLocale };
     }
 
     // The source's locale matching the requested one, otherwise its primary locale; empty when

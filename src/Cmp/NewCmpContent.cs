@@ -69,6 +69,12 @@ internal sealed partial class NewCmpContent
     public string DisplayName { get; set; } = "";
 
     /// <summary>
+    /// The source's locale the content is taken from: the requested locale when the source has
+    /// it, else the source's primary locale. Filled in when the source is known.
+    /// </summary>
+    public string SourceLocale { get; set; } = "";
+
+    /// <summary>
     /// Whether <see cref="TaskId"/> matches the character rules of a changeset key. The
     /// required/length annotations already enforce the length rules.
     /// </summary>
