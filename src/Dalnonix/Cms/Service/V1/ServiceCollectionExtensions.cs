@@ -17,6 +17,8 @@ using Dalnonix.Cms.Service.V1.Internal.Cmp;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.ModelBinding.Metadata;
+using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalnonix.Cms.Service.V1;
@@ -48,7 +50,20 @@ public static class ServiceCollectionExtensions
 
                 manager.FeatureProviders.Add(new InternalControllerFeatureProvider());
             })
+            .AddMvcOptions(options => options.ModelMetadataDetailsProviders.Add(new ValidateNeverParameterProvider()))
             .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase)));
+    }
+
+    /// Leaves a body marked [ValidateNever] unvalidated, so that its context checks it instead.
+    private sealed class ValidateNeverParameterProvider : IValidationMetadataProvider
+    {
+        public void CreateValidationMetadata(ValidationMetadataProviderContext context)
+        {
+            if (context.ParameterAttributes?.OfType<ValidateNeverAttribute>().Any() == true)
+            {
+                context.ValidationMetadata.ValidateChildren = false;
+            }
+        }
     }
 
     /// Finds this assembly's controllers, which are internal.

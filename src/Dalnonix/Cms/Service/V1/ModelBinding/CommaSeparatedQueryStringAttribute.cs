@@ -32,7 +32,8 @@ internal sealed class CommaSeparatedQueryStringAttribute(string name) : Attribut
                 x => x.Key,
                 x => string.Equals(x.Key, name, StringComparison.OrdinalIgnoreCase)
                     ? new StringValues([.. x.Value.SelectMany(v => (v ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))])
-                    : x.Value);
+                    : x.Value,
+                StringComparer.OrdinalIgnoreCase);
             context.ValueProviders.Add(new QueryStringValueProvider(BindingSource.Query, new QueryCollection(query), CultureInfo.InvariantCulture));
             return Task.CompletedTask;
         }
