@@ -11,7 +11,7 @@ namespace Microsoft.Extensions.DependencyInjection;
 public sealed class HeaderSignInHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
     : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
-    public const string Scheme = "Header";
+    public const string SchemeName = "Header";
 
     public const string UserHeader = "X-User";
 
@@ -23,8 +23,8 @@ public sealed class HeaderSignInHandler(IOptionsMonitor<AuthenticationSchemeOpti
             return Task.FromResult(AuthenticateResult.NoResult());
         }
 
-        var principal = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, user)], Scheme));
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, Scheme)));
+        var principal = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, user)], SchemeName));
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, SchemeName)));
     }
 }
 
@@ -32,7 +32,7 @@ public static class HeaderSignInServiceCollectionExtensions
 {
     public static IServiceCollection AddHeaderSignIn(this IServiceCollection services)
     {
-        services.AddAuthentication(HeaderSignInHandler.Scheme).AddScheme<AuthenticationSchemeOptions, HeaderSignInHandler>(HeaderSignInHandler.Scheme, null);
+        services.AddAuthentication(HeaderSignInHandler.SchemeName).AddScheme<AuthenticationSchemeOptions, HeaderSignInHandler>(HeaderSignInHandler.SchemeName, null);
         services.AddAuthorization();
         return services;
     }
