@@ -1,7 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Dalnonix.Cms.Contracts.V1.Content;
-using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using Example;
 using static Dalnonix.Cms.Service.Tests.CmpRequests;
