@@ -63,11 +63,11 @@ public static class SeededSite
         var root = Add(content, null, new("43f936c99b234ea397b261c538ad07c9"), "SysRoot", "Root", "en", new() { [AccessControlList.Everyone] = AccessLevel.Read, ["admin"] = AccessLevel.FullAccess });
         var siteAccess = new AccessControlList { ["admin"] = AccessLevel.FullAccess, ["editor"] = AccessLevel.Read | AccessLevel.Create | AccessLevel.Edit | AccessLevel.Publish };
         var home = Add(content, root, Home, "StartPage", "Home", "en", siteAccess);
-        AddLocale(content, home, "sv", "Hem");
+        content.Publish(content.Save(NewVersion(home, "sv", "Hem")));
         var news = Add(content, home, News, "ArchivePage", "News", "en", siteAccess);
         Add(content, home, Locked, "Folder", "Locked", "en", new() { ["admin"] = AccessLevel.FullAccess, ["editor"] = AccessLevel.Read });
         var press = Add(content, home, PressRelease, "PressRelease", "Press release", "en", siteAccess);
-        AddLocale(content, press, "de", "Pressemitteilung");
+        content.Publish(content.Save(NewVersion(press, "de", "Pressemitteilung")));
         var welcome = Add(content, home, Welcome, "ArticlePage", "Welcome", "en", siteAccess);
         welcome.Property["Title"] = "Welcome";
         welcome.Property["Author"] = "Editorial";
@@ -85,17 +85,7 @@ public static class SeededSite
         projects.TryAdd(new Project { Key = Changeset, Name = "Spring campaign", Source = "Editorial" });
         foreach (var (published, name) in new[] { (welcome, "Welcome to spring"), (news, "Spring news") })
         {
-            var draft = new ContentItem
-            {
-                ContentLink = published.ContentLink.ToReferenceWithoutVersion(),
-                ContentGuid = published.ContentGuid,
-                ParentLink = published.ParentLink,
-                ContentTypeName = published.ContentTypeName,
-                Name = name,
-                Language = published.Language,
-                Property = new(published.Property, StringComparer.OrdinalIgnoreCase),
-                ACL = published.ACL,
-            };
+            var draft = NewVersion(published, published.Language, name);
             projects.AddItem(Changeset, new ProjectItem(draft.ContentGuid, content.Save(draft), draft.Language));
         }
 
@@ -116,9 +106,16 @@ public static class SeededSite
         return item;
     }
 
-    private static void AddLocale(InMemoryContentStore content, ContentItem item, string locale, string name)
+    /// A new version of the item with its property values, not yet saved.
+    private static ContentItem NewVersion(ContentItem item, string locale, string name) => new()
     {
-        var version = new ContentItem { ContentLink = item.ContentLink.ToReferenceWithoutVersion(), ContentGuid = item.ContentGuid, ParentLink = item.ParentLink, ContentTypeName = item.ContentTypeName, Name = name, Language = locale, ACL = item.ACL };
-        content.Publish(content.Save(version));
-    }
+        ContentLink = item.ContentLink.ToReferenceWithoutVersion(),
+        ContentGuid = item.ContentGuid,
+        ParentLink = item.ParentLink,
+        ContentTypeName = item.ContentTypeName,
+        Name = name,
+        Language = locale,
+        Property = new(item.Property, StringComparer.OrdinalIgnoreCase),
+        ACL = item.ACL,
+    };
 }
