@@ -198,9 +198,11 @@ namespace EPiServer.DataAbstraction.Internal
                 return Failed($"Access denied: '{access}' access is required.");
             }
 
-            var missing = contentTypeRepository.Load(version.ContentTypeName)?.PropertyDefinitions
-                .FirstOrDefault(x => x.Required && version.Property.GetValueOrDefault(x.Name) is null or "");
-            if (!options.HasFlag(ProjectPublishOptions.DoNotValidate) && missing is not null)
+            var missing = options.HasFlag(ProjectPublishOptions.DoNotValidate)
+                ? null
+                : contentTypeRepository.Load(version.ContentTypeName)?.PropertyDefinitions
+                    .FirstOrDefault(x => x.Required && version.Property.GetValueOrDefault(x.Name) is null or "");
+            if (missing is not null)
             {
                 return Failed($"The property '{missing.Name}' is required.");
             }
