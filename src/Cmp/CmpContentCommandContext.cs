@@ -44,7 +44,7 @@ internal class CmpContentCommandContext : CommandContext<CmpContent>
     /// The key already has a version in the destination locale, so there is nowhere to put the new one.
     public void ContentLocaleExists(string key, string locale, string version, string changeset)
     {
-        var detail = $"The content item with the key '{key}' already has a version in the locale '{Input.Locale}'.";
+        var detail = $"The content item with the key '{key}' already has a version in the locale '{locale}'.";
         // Answered as 409 because the request is well formed but a stored version stands in the
         // way; an empty changeset is passed on as null below, so CmpExistingContent leaves it out.
         Report("key", detail, "ContentLocaleExists", 409);
