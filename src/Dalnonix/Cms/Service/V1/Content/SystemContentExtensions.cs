@@ -92,7 +92,7 @@ internal static class SystemContent
 internal static class SystemContentSources
 {
     public const string ItemContentSource = "Item";
-    public const string AssetIemContentSource = "AssetItem";
+    public const string AssetItemContentSource = "AssetItem";
     public const string ImageItemContentSource = "ImageItem";
 
     /// <summary>
@@ -101,7 +101,7 @@ internal static class SystemContentSources
     public readonly static HashSet<string> Restricted = new(StringComparer.OrdinalIgnoreCase)
     {
         ItemContentSource,
-        AssetIemContentSource,
+        AssetItemContentSource,
         ImageItemContentSource
     };
 }
