@@ -684,7 +684,7 @@ internal sealed class DefaultCmpContentFacade : ICmpContentFacade
             Version = version.Version,
             Status = version.Status,
             DisplayName = version.DisplayName,
-            Binding = ((ContentData)version).Binding ?? resolved.Binding,
+            Binding = version.Binding ?? resolved.Binding,
         };
 
     // Files the created version as an item of the task's changeset.
