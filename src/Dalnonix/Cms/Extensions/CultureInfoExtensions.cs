@@ -81,7 +81,7 @@ internal static partial class CultureInfoExtensions
             return mayBeInvariant;
         }
 
-        int length = name!.Length;
+        int length = name.Length;
 
         if (length < MinimumCultureLength
             || length > MaximumCultureLength
